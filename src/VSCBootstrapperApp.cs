@@ -125,7 +125,11 @@ namespace UISetup.Bootstrapper
 
         private void OnError(object sender, Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ErrorEventArgs e)
         {
-            MessageBox.Show(mainView, "" + e.ErrorCode + " - " + e.ErrorMessage, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+            // The error arrives on the engine's thread; the window belongs to the dispatcher's thread.
+            BootstrapperDispatcher.Invoke((Action)(() =>
+            {
+                MessageBox.Show(mainView, "" + e.ErrorCode + " - " + e.ErrorMessage, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+            }));
             BootstrapperDispatcher.InvokeShutdown();
         }
 
