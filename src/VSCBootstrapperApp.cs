@@ -16,6 +16,10 @@ namespace UISetup.Bootstrapper
 
         private AutoResetEvent detectCompleteEvent = new AutoResetEvent(false);
 
+        private AutoResetEvent applyCompleteEvent = new AutoResetEvent(false);
+
+        private int exitCode;
+
         private Window mainView;
 
         #endregion
@@ -33,6 +37,7 @@ namespace UISetup.Bootstrapper
         protected override void Run()
         {
             string errorMessage = null;
+            ApplyComplete += OnApplyComplete;
 
             // Only a non-full-UI uninstall runs without a window; a full-UI uninstall falls
             // through to the setup window below.
@@ -43,6 +48,7 @@ namespace UISetup.Bootstrapper
                 Engine.Plan(LaunchAction.Uninstall);
 
                 Engine.Apply(IntPtr.Zero);
+                applyCompleteEvent.WaitOne();
             }
             else if (File.Exists(unattendFile) && GetUnattendedInstallParams())
             {
@@ -50,6 +56,7 @@ namespace UISetup.Bootstrapper
                 Engine.Detect();
                 Engine.Plan(LaunchAction.Install);
                 Engine.Apply(IntPtr.Zero);
+                applyCompleteEvent.WaitOne();
             }
             else
             {
@@ -108,11 +115,12 @@ namespace UISetup.Bootstrapper
             if (errorMessage != null)
             {
                 MessageBox.Show(errorMessage, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                exitCode = ErrorInstallFailure;
             }
 
-            // Every path reaches this point, including the silent ones and the error ones, so the
-            // engine always gets a quit code of 0.
-            Engine.Quit(0);
+            // Every path reaches this point, including the silent ones and the error ones. The quit
+            // code is 0 unless a refusal, an engine error or the apply's status says otherwise.
+            Engine.Quit(exitCode);
         }
 
         private void OnDetectComplete(object sender, DetectCompleteEventArgs e)
@@ -123,8 +131,18 @@ namespace UISetup.Bootstrapper
             detectCompleteEvent.Set();
         }
 
+        /// <summary>
+        /// Keeps the apply's status as the quit code and lets a silent Run go on to Quit.
+        /// </summary>
+        private void OnApplyComplete(object sender, ApplyCompleteEventArgs e)
+        {
+            exitCode = e.Status;
+            applyCompleteEvent.Set();
+        }
+
         private void OnError(object sender, Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ErrorEventArgs e)
         {
+            exitCode = e.ErrorCode;
             // The error arrives on the engine's thread; the window belongs to the dispatcher's thread.
             BootstrapperDispatcher.Invoke((Action)(() =>
             {
@@ -140,7 +158,7 @@ namespace UISetup.Bootstrapper
             var licenses = unattendDocument.Descendants(LicenseNodeName).Select(
                 r => new
                 {
-                    AgreeToLicense = r.Element(LicenseElementName).Value
+                    AgreeToLicense = (string)r.Element(LicenseElementName)
                 });
             // An answer file with no LicenseAgreement node is not unattended; the caller falls
             // back to the UI.
@@ -155,12 +173,14 @@ namespace UISetup.Bootstrapper
             var accounts = unattendDocument.Descendants(AccountNodeName).Select(
                 r => new
                 {
-                    AccountName = r.Element(AccountElementName).Value
+                    AccountName = (string)r.Element(AccountElementName)
                 }
             );
             foreach (var account in accounts)
             {
                 string accountName = account.AccountName;
+                if (accountName == null)
+                    return false;
                 if (accountName.Contains(HttpProtocol))
                 {
                     accountName = accountName.Replace(HttpProtocol, HttpsProtocol);
@@ -174,7 +194,7 @@ namespace UISetup.Bootstrapper
             var updates = unattendDocument.Descendants(UpdatesNodeName).Select(
                 r => new
                 {
-                    CheckForUpdates = r.Element(UpdatesElementName).Value
+                    CheckForUpdates = (string)r.Element(UpdatesElementName)
                 }
             );
             foreach (var update in updates)
@@ -210,6 +230,8 @@ namespace UISetup.Bootstrapper
         private static readonly string AccountElementName = "AccountName";
         private static readonly string UpdatesNodeName = "AutoUpdates";
         private static readonly string UpdatesElementName = "CheckForUpdates";
+        // HRESULT_FROM_WIN32(ERROR_INSTALL_FAILURE), the quit code of a refused setup.
+        private const int ErrorInstallFailure = unchecked((int)0x80070643);
         private static readonly string LogOutputDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"DALLEREX\Setup");
 
         const string HttpProtocol = "http:";

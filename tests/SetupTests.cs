@@ -25,6 +25,11 @@ namespace UISetup.Bootstrapper.Tests
             Utils.CopyLogs(Path.Combine(logDirectory, "Setup.log"), target);
 
             Assert.Equal(new[] { "Setup.log", "Setup_000_Pkg.log" }, Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
+
+            // A later run with the same log name replaces the earlier copy.
+            File.WriteAllText(Path.Combine(logDirectory, "Setup.log"), "second run");
+            Utils.CopyLogs(Path.Combine(logDirectory, "Setup.log"), target);
+            Assert.Equal("second run", File.ReadAllText(Path.Combine(target, "Setup.log")));
         }
 
         [Fact]

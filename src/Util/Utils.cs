@@ -26,7 +26,7 @@ namespace UISetup.Bootstrapper.Util
 
 		    foreach (string log in uiSetupLogs)
 		    {
-		        File.Copy(log, Path.Combine(toDirectory, Path.GetFileName(log)));
+		        File.Copy(log, Path.Combine(toDirectory, Path.GetFileName(log)), true);
 		    }
 		}
 
