@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -63,13 +62,13 @@ namespace UISetup.Bootstrapper
         /// </summary>
         public void Close()
         {
-            owner.Dispatcher.Invoke((Action)(() =>
+            owner.Dispatcher.Invoke(() =>
             {
                 if (box != null)
                 {
                     box.Close();
                 }
-            }));
+            });
         }
 
         #endregion

@@ -144,10 +144,10 @@ namespace UISetup.Bootstrapper
         {
             exitCode = e.ErrorCode;
             // The error arrives on the engine's thread; the window belongs to the dispatcher's thread.
-            BootstrapperDispatcher.Invoke((Action)(() =>
+            BootstrapperDispatcher.Invoke(() =>
             {
                 MessageBox.Show(mainView, "" + e.ErrorCode + " - " + e.ErrorMessage, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-            }));
+            });
             BootstrapperDispatcher.InvokeShutdown();
         }
 
